@@ -1,0 +1,6 @@
+using PubgRecoilController.Input;
+using PubgRecoilController.Models;
+
+namespace PubgRecoilController.Services;
+
+public sealed record DiagnosticResult(string Id, DiagnosticLevel Level, string Title, string Detail);

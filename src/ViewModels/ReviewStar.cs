@@ -1,0 +1,11 @@
+using CommunityToolkit.Mvvm.Input;
+using Microsoft.Win32;
+using PubgRecoilController.Models;
+using PubgRecoilController.Services;
+
+namespace PubgRecoilController.ViewModels;
+
+/// <summary>
+/// One selectable star of the feedback form's rating.
+/// </summary>
+public sealed record ReviewStar(int Value, bool Filled);
