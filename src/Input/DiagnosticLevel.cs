@@ -1,0 +1,3 @@
+namespace PubgRecoilController.Input;
+
+public enum DiagnosticLevel { Info, Warning, Error }
