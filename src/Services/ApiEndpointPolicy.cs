@@ -4,9 +4,21 @@ public static class ApiEndpointPolicy
 {
     private static readonly HashSet<string> ProductionHosts = new(StringComparer.OrdinalIgnoreCase) { "recoil-api.example", "www.recoil-api.example", "recoil-shop.example", "www.recoil-shop.example" };
 
+    /// <summary>
+    /// PUBGRC_API_URL points the program at another API, such as the local stand-in; it passes the
+    /// same checks as any address, so only a listed HTTPS host or loopback HTTP is accepted.
+    /// </summary>
     public static Uri ResolveBaseAddress()
     {
-        return new Uri("https://recoil-api.example/api/", UriKind.Absolute);
+        var configured = Environment.GetEnvironmentVariable("PUBGRC_API_URL");
+        if (string.IsNullOrWhiteSpace(configured))
+        {
+            return new Uri("https://recoil-api.example/api/", UriKind.Absolute);
+        }
+
+        var address = Normalize(configured.Trim());
+        EnsureTrusted(address, allowLoopbackHttp: true);
+        return address;
     }
 
     /// <summary>
