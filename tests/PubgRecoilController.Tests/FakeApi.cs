@@ -2,6 +2,10 @@ using PubgRecoilController.Interfaces;
 using PubgRecoilController.Models;
 using PubgRecoilController.Services;
 
+// LocalizationService.Instance is one shared language for the whole program, so tests that set
+// it must not run side by side.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace PubgRecoilController.Tests;
 
 /// <summary>
