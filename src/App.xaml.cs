@@ -35,15 +35,25 @@ public partial class App : Application
         var api = new ApiClient(http);
         _license = new LicenseManager(api, storage, identity, settings, Version);
         var licenseView = new LicenseViewModel(_license, identity, settings);
+        var account = new AccountViewModel(api, _license);
+        var awards = new AwardsViewModel(api, new AwardImageCache(api), _license);
+        var profile = new ProfileViewModel(account, licenseView, awards);
+        account.RenewRequested += ShowRenewal;
+        awards.RenewRequested += ShowRenewal;
 
         var pages = new Dictionary<string, object>
         {
+            ["profile"] = profile,
             ["license"] = licenseView
         };
         _main = new MainWindow(appearance, _license, pages);
         localization.LanguageChanged += (_, _) =>
         {
             licenseView.RefreshLocalization();
+            profile.RefreshLocalization();
+            account.RefreshLocalization();
+            // Award texts are built when the summary loads, so they load again in the new language.
+            if (awards.HasData || awards.Error.Length > 0) awards.LoadCommand.Execute(null);
             _status?.ViewModel.RefreshLocalization();
         };
         _license.SessionChanged += (_, _) => Dispatcher.InvokeAsync(() => licenseView.RefreshState(loadDevices: false));
@@ -56,6 +66,9 @@ public partial class App : Application
         else if (_license.LastRestoreOutcome == Models.LicenseRestoreOutcome.ServerUnavailable) ShowServerStatus(isStartup: true);
         else ShowMain("license");
     }
+
+    private void ShowRenewal(object? sender, RenewalViewModel model) =>
+        new RenewalWindow(model) { Owner = _main }.Show();
 
     private void ShowMain(string? page)
     {

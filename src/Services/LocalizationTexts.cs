@@ -116,5 +116,20 @@ internal static class LocalizationTexts
         ["Network.Route.SystemProxy"] = ("System proxy {0}", "Системный прокси {0}"),
         ["Network.Route.CustomProxy"] = ("Proxy {0}", "Прокси {0}"),
         ["Network.Route.Direct"] = ("Direct", "Напрямую"),
+
+        // Profile
+        ["Profile.Plan"] = ("Plan", "Тариф"),
+        ["Profile.Status"] = ("Status", "Статус"),
+        ["Profile.Remaining"] = ("Time left", "Осталось"),
+        ["Profile.Expires"] = ("Valid until", "Действует до"),
+        ["Profile.Discount"] = ("Your discount", "Ваша скидка"),
+        ["Profile.Renew"] = ("Renew", "Продлить"),
+        ["Profile.Ranks"] = ("Ranks", "Звания"),
+        ["Profile.OpenProfile"] = ("Open public profile", "Открыть публичный профиль"),
+        ["Profile.ThisDevice"] = ("This PC", "Этот ПК"),
+        ["Profile.Detached"] = ("Detached", "Отвязано"),
+        ["Profile.Detach"] = ("Detach", "Отвязать"),
+        ["Profile.DetachConfirm"] = ("Detach this device?", "Отвязать это устройство?"),
+        ["Profile.Cancel"] = ("Cancel", "Отмена"),
     };
 }

@@ -38,15 +38,20 @@ public sealed partial class AccountViewModel : ObservableObject
     [RelayCommand]
     private void TopUp() => RenewRequested?.Invoke(this, new RenewalViewModel(_api, _license));
 
+    /// <summary>
+    /// The texts are built here, so a language switch shows them again from the current session.
+    /// </summary>
+    public void RefreshLocalization() => Show();
+
     private void Show()
     {
         var active = _license.IsActive;
         Plan = active ? _license.Plan ?? "—" : "—";
+        // The same wording as the licence page, hourly wallet included.
         Status = !active ? T("Inactive", "Не активирована")
-            : _license.CanUseRuntime ? T("Active", "Активна") : T("Payment required", "Нужна оплата");
-        RemainingTime = active && _license.RuntimeExpiresAt is { } until
-            ? until > ServerClock.UtcNow ? $"{(int)Math.Ceiling((until - ServerClock.UtcNow).TotalDays)} {T("d", "дн.")}" : T("Expired", "Истекло")
-            : "—";
+            : !_license.CanUseRuntime ? T("Payment required", "Нужна оплата")
+            : _license.Wallet?.Mode == "hourly" ? T("Hourly access", "Почасовой доступ") : T("Active", "Активна");
+        RemainingTime = active ? LicenseViewModel.FormatRemainingTime(_license.RuntimeExpiresAt) : "—";
         ExpiresAt = active ? _license.LicenseExpiresAt?.LocalDateTime.ToString("dd.MM.yyyy HH:mm") ?? "—" : "—";
         HasWallet = active && _license.Wallet is not null;
         WalletBalance = WalletPresentation.Balance(_license.Wallet);

@@ -609,7 +609,7 @@ public partial class LicenseViewModel : ObservableObject
     }
 
     // Localizes the remaining access in the UI language.
-    private static string FormatRemainingTime(DateTimeOffset? expiresAt)
+    internal static string FormatRemainingTime(DateTimeOffset? expiresAt)
     {
         if (expiresAt is null) return "—";
         var remaining = expiresAt.Value - ServerClock.UtcNow;
