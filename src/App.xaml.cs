@@ -35,10 +35,13 @@ public partial class App : Application
         var api = new ApiClient(http);
         _license = new LicenseManager(api, storage, identity, settings, Version);
         var licenseView = new LicenseViewModel(_license, identity, settings);
+        var winter = new WinterCaseViewModel(api);
+        Exit += (_, _) => winter.Dispose();
 
         var pages = new Dictionary<string, object>
         {
-            ["license"] = licenseView
+            ["license"] = licenseView,
+            ["winter"] = winter
         };
         _main = new MainWindow(appearance, _license, pages);
         localization.LanguageChanged += (_, _) =>

@@ -50,6 +50,7 @@ foreach (var route in new[] { "/license/activate", "/license/promo", "/license/r
 ];
 foreach (var (method, route) in sessionRoutes)
     api.MapMethods(route, [method], () => Error(StatusCodes.Status401Unauthorized, "session_required", "No licence session."));
+api.MapWinterCase();
 
 app.Run();
 
