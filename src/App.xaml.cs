@@ -40,11 +40,14 @@ public partial class App : Application
         var profile = new ProfileViewModel(account, licenseView, awards);
         account.RenewRequested += ShowRenewal;
         awards.RenewRequested += ShowRenewal;
+        var winter = new WinterCaseViewModel(api);
+        Exit += (_, _) => winter.Dispose();
 
         var pages = new Dictionary<string, object>
         {
             ["profile"] = profile,
-            ["license"] = licenseView
+            ["license"] = licenseView,
+            ["winter"] = winter,
         };
         _main = new MainWindow(appearance, _license, pages);
         localization.LanguageChanged += (_, _) =>
