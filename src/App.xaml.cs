@@ -35,15 +35,30 @@ public partial class App : Application
         var api = new ApiClient(http);
         _license = new LicenseManager(api, storage, identity, settings, Version);
         var licenseView = new LicenseViewModel(_license, identity, settings);
+        var alerts = new ClientAlertService();
+        var review = new ReviewViewModel(api, _license, settings);
+        var support = new SupportViewModel(api, _license, alerts, new AccountViewModel(api, _license), review);
 
         var pages = new Dictionary<string, object>
         {
-            ["license"] = licenseView
+            ["license"] = licenseView,
+            ["support"] = support
         };
         _main = new MainWindow(appearance, _license, pages);
+        _main.AttachSupport(alerts, review);
+        // The review check starts when a licence becomes active (the restore below or a later
+        // activation). A session refresh raises SessionChanged too, so it does not restart on those.
+        var reviewStarted = false;
+        _license.SessionChanged += (_, _) => Dispatcher.InvokeAsync(() =>
+        {
+            if (_license.IsActive && !reviewStarted) review.Start();
+            reviewStarted = _license.IsActive;
+        });
+        Exit += (_, _) => support.Dispose();
         localization.LanguageChanged += (_, _) =>
         {
             licenseView.RefreshLocalization();
+            support.RefreshLocalization();
             _status?.ViewModel.RefreshLocalization();
         };
         _license.SessionChanged += (_, _) => Dispatcher.InvokeAsync(() => licenseView.RefreshState(loadDevices: false));

@@ -3,6 +3,7 @@ using System.Windows.Controls;
 using System.Windows.Media;
 using System.Windows.Threading;
 using PubgRecoilController.Services;
+using PubgRecoilController.ViewModels;
 
 namespace PubgRecoilController;
 
@@ -64,6 +65,22 @@ public partial class MainWindow : Window
             : english ? $"Your access ends in {Remaining(left, english)}." : $"Доступ закончится через {Remaining(left, english)}.";
         ExpiryNotice.Visibility = Visibility.Visible;
     }
+
+    /// <summary>
+    /// The program's on/off (F1) state; the map page sets it. The review card waits while it is on.
+    /// </summary>
+    public bool ProgramActive { get; set; }
+
+    public void AttachSupport(ClientAlertService alerts, ReviewViewModel review)
+    {
+        review.IsEngineRunning = () => ProgramActive;
+        ReviewCard.DataContext = review;
+        // The badge stays until the support page is opened; an answer arriving while it is open needs none.
+        alerts.SupportAnswered += (_, _) => SupportBadge.Visibility = OnSupport ? Visibility.Collapsed : Visibility.Visible;
+        Navigation.SelectionChanged += (_, _) => { if (OnSupport) SupportBadge.Visibility = Visibility.Collapsed; };
+    }
+
+    private bool OnSupport => Navigation.SelectedItem is ListBoxItem { Tag: "support" };
 
     private static string Remaining(int seconds, bool english) =>
         seconds >= 3600 ? $"{seconds / 3600} {(english ? "h" : "ч.")}"

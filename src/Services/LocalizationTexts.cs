@@ -116,5 +116,22 @@ internal static class LocalizationTexts
         ["Network.Route.SystemProxy"] = ("System proxy {0}", "Системный прокси {0}"),
         ["Network.Route.CustomProxy"] = ("Proxy {0}", "Прокси {0}"),
         ["Network.Route.Direct"] = ("Direct", "Напрямую"),
+
+        // Support
+        ["Support.NewTicket"] = ("New ticket", "Новое обращение"),
+        ["Support.Refresh"] = ("Refresh", "Обновить"),
+        ["Support.Back"] = ("Back", "Назад"),
+        ["Support.Subject"] = ("Subject", "Тема"),
+        ["Support.Message"] = ("Message", "Сообщение"),
+        ["Support.Create"] = ("Send ticket", "Отправить обращение"),
+        ["Support.Attach"] = ("Attach images", "Прикрепить изображения"),
+        ["Support.Send"] = ("Send", "Отправить"),
+        ["Support.DropHint"] = ("Paste a screenshot with Ctrl+V or drop image files here.", "Вставьте скриншот через Ctrl+V или перетащите сюда файлы изображений."),
+        ["Support.FromYou"] = ("You", "Вы"),
+        ["Support.FromSupport"] = ("Support", "Поддержка"),
+        ["Review.Title"] = ("Your review", "Ваш отзыв"),
+        ["Review.Begin"] = ("Write a review", "Написать отзыв"),
+        ["Review.Later"] = ("Maybe later", "Может, позже"),
+        ["Review.Submit"] = ("Publish", "Опубликовать"),
     };
 }
