@@ -42,14 +42,28 @@ public partial class App : Application
         awards.RenewRequested += ShowRenewal;
         var winter = new WinterCaseViewModel(api);
         Exit += (_, _) => winter.Dispose();
+        var alerts = new ClientAlertService();
+        var review = new ReviewViewModel(api, _license, settings);
+        var support = new SupportViewModel(api, _license, alerts, account, review);
 
         var pages = new Dictionary<string, object>
         {
             ["profile"] = profile,
             ["license"] = licenseView,
             ["winter"] = winter,
+            ["support"] = support,
         };
         _main = new MainWindow(appearance, _license, pages);
+        _main.AttachSupport(alerts, review);
+        // The review check starts when a licence becomes active (the restore below or a later
+        // activation). A session refresh raises SessionChanged too, so it does not restart on those.
+        var reviewStarted = false;
+        _license.SessionChanged += (_, _) => Dispatcher.InvokeAsync(() =>
+        {
+            if (_license.IsActive && !reviewStarted) review.Start();
+            reviewStarted = _license.IsActive;
+        });
+        Exit += (_, _) => support.Dispose();
         localization.LanguageChanged += (_, _) =>
         {
             licenseView.RefreshLocalization();
@@ -57,6 +71,7 @@ public partial class App : Application
             account.RefreshLocalization();
             // Award texts are built when the summary loads, so they load again in the new language.
             if (awards.HasData || awards.Error.Length > 0) awards.LoadCommand.Execute(null);
+            support.RefreshLocalization();
             _status?.ViewModel.RefreshLocalization();
         };
         _license.SessionChanged += (_, _) => Dispatcher.InvokeAsync(() => licenseView.RefreshState(loadDevices: false));
