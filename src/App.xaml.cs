@@ -1,6 +1,7 @@
 using System.Net.Http;
 using System.Windows;
 using PubgRecoilController.Services;
+using PubgRecoilController.Services.Network;
 using PubgRecoilController.ViewModels;
 using PubgRecoilController.Views;
 
@@ -27,18 +28,22 @@ public partial class App : Application
         appearance.Initialize();
         var storage = new SecureStorage();
         var identity = new DeviceIdentityService(storage);
-        var http = new HttpClient(new DeviceProofHandler(identity) { InnerHandler = new HttpClientHandler() })
+        var router = new ConnectionRouter(settings, storage);
+        var apiBase = ApiEndpointPolicy.ResolveBaseAddress();
+        var http = new HttpClient(new DeviceProofHandler(identity) { InnerHandler = router.CreateHandler(apiBase) })
         {
-            BaseAddress = ApiEndpointPolicy.ResolveBaseAddress(),
+            BaseAddress = apiBase,
             Timeout = TimeSpan.FromSeconds(20)
         };
         var api = new ApiClient(http);
         _license = new LicenseManager(api, storage, identity, settings, Version);
         var licenseView = new LicenseViewModel(_license, identity, settings);
+        var networkView = new NetworkSettingsViewModel(settings, router);
 
         var pages = new Dictionary<string, object>
         {
-            ["license"] = licenseView
+            ["license"] = licenseView,
+            ["network"] = networkView
         };
         _main = new MainWindow(appearance, _license, pages);
         localization.LanguageChanged += (_, _) =>

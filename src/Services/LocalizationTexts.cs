@@ -116,5 +116,16 @@ internal static class LocalizationTexts
         ["Network.Route.SystemProxy"] = ("System proxy {0}", "Системный прокси {0}"),
         ["Network.Route.CustomProxy"] = ("Proxy {0}", "Прокси {0}"),
         ["Network.Route.Direct"] = ("Direct", "Напрямую"),
+
+        // Network view
+        ["Network.ProxyScheme"] = ("Proxy type", "Тип прокси"),
+        ["Network.ProxyHost"] = ("Host", "Адрес"),
+        ["Network.ProxyPort"] = ("Port", "Порт"),
+        ["Network.ProxyUser"] = ("User name", "Имя пользователя"),
+        ["Network.ProxyPassword"] = ("Password (leave empty to keep the saved one)", "Пароль (оставьте пустым, чтобы сохранить прежний)"),
+        ["Network.PasswordSaved"] = ("A password is saved.", "Пароль сохранён."),
+        ["Network.TunnelNotice"] = ("A VPN or tunnel adapter is active; if the server cannot be reached, try Bypass VPN.", "Активен VPN или туннельный адаптер; если сервер недоступен, попробуйте режим «В обход VPN»."),
+        ["Network.Save"] = ("Save", "Сохранить"),
+        ["Network.Check"] = ("Check routes", "Проверить маршруты"),
     };
 }
