@@ -1,6 +1,7 @@
 using System.Net.Http;
 using System.Windows;
 using PubgRecoilController.Services;
+using PubgRecoilController.Services.Network;
 using PubgRecoilController.ViewModels;
 using PubgRecoilController.Views;
 
@@ -27,9 +28,11 @@ public partial class App : Application
         appearance.Initialize();
         var storage = new SecureStorage();
         var identity = new DeviceIdentityService(storage);
-        var http = new HttpClient(new DeviceProofHandler(identity) { InnerHandler = new HttpClientHandler() })
+        var router = new ConnectionRouter(settings, storage);
+        var apiBase = ApiEndpointPolicy.ResolveBaseAddress();
+        var http = new HttpClient(new DeviceProofHandler(identity) { InnerHandler = router.CreateHandler(apiBase) })
         {
-            BaseAddress = ApiEndpointPolicy.ResolveBaseAddress(),
+            BaseAddress = apiBase,
             Timeout = TimeSpan.FromSeconds(20)
         };
         var api = new ApiClient(http);
@@ -45,6 +48,7 @@ public partial class App : Application
         var alerts = new ClientAlertService();
         var review = new ReviewViewModel(api, _license, settings);
         var support = new SupportViewModel(api, _license, alerts, account, review);
+        var networkView = new NetworkSettingsViewModel(settings, router);
 
         var pages = new Dictionary<string, object>
         {
@@ -52,6 +56,7 @@ public partial class App : Application
             ["license"] = licenseView,
             ["winter"] = winter,
             ["support"] = support,
+            ["network"] = networkView,
         };
         _main = new MainWindow(appearance, _license, pages);
         _main.AttachSupport(alerts, review);
