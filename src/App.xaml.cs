@@ -1,5 +1,6 @@
 using System.Net.Http;
 using System.Windows;
+using PubgRecoilController.Input;
 using PubgRecoilController.Services;
 using PubgRecoilController.ViewModels;
 using PubgRecoilController.Views;
@@ -35,15 +36,39 @@ public partial class App : Application
         var api = new ApiClient(http);
         _license = new LicenseManager(api, storage, identity, settings, Version);
         var licenseView = new LicenseViewModel(_license, identity, settings);
+        // Map: the input hooks run while the main window lives; their work leaves the hook callback at once.
+        var mouse = new MouseCaptureService();
+        var keys = new KeyboardHookService();
+        UsageCounters.Attach(settings);
+        var map = new MapViewModel(api, _license, mouse, settings, new GameWindowService());
+        _ = new MapDistanceToastService(map);
+        mouse.Wheel += (delta, x, y) => Dispatcher.InvokeAsync(() =>
+        {
+            if (map.IsMapModeActive) map.HandleWheel(delta, x, y);
+        });
+        keys.KeyPressed += key => Dispatcher.InvokeAsync(() => map.OnHotkey(key));
+        _ = SecretRoomCatalog.LoadAsync(api);
 
         var pages = new Dictionary<string, object>
         {
-            ["license"] = licenseView
+            ["license"] = licenseView,
+            ["map"] = map
         };
         _main = new MainWindow(appearance, _license, pages);
+        _main.SourceInitialized += (_, _) =>
+        {
+            mouse.Start();
+            keys.Start();
+        };
+        Exit += (_, _) =>
+        {
+            mouse.Stop();
+            keys.Stop();
+        };
         localization.LanguageChanged += (_, _) =>
         {
             licenseView.RefreshLocalization();
+            map.RefreshLocalization();
             _status?.ViewModel.RefreshLocalization();
         };
         _license.SessionChanged += (_, _) => Dispatcher.InvokeAsync(() => licenseView.RefreshState(loadDevices: false));

@@ -19,6 +19,7 @@ public sealed class ClientSettings
     public bool SecretRoomsEnabled { get; set; }
     public string? SecretRoomsMap { get; set; }
     public Dictionary<string, int[]> MapGridCorners { get; set; } = [];
+    public int MapMeasureCount { get; set; }
 }
 
 /// <summary>
