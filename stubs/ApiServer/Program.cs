@@ -51,6 +51,8 @@ foreach (var route in new[] { "/license/activate", "/license/promo", "/license/r
 foreach (var (method, route) in sessionRoutes)
     api.MapMethods(route, [method], () => Error(StatusCodes.Status401Unauthorized, "session_required", "No licence session."));
 
+SecretRooms.Map(api, app.Environment.ContentRootPath);
+
 app.Run();
 
 static IResult Error(int status, string code, string message) => Results.Json(new { error = message, code }, statusCode: status);
