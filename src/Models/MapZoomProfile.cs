@@ -30,7 +30,7 @@ public sealed record MapZoomProfile(double Speed, int MaxZoom)
 
     public string CalibrationSlug(string mapType) => $"{mapType.ToLowerInvariant()}-s{Speed.ToString("0.##", CultureInfo.InvariantCulture)}";
 
-    public double Magnification(int zoomLevel) => Math.Pow(MaxMagnification, Math.Clamp(zoomLevel, 0, MaxZoom) / (double)MaxZoom);
+    private double Magnification(int zoomLevel) => Math.Pow(MaxMagnification, Math.Clamp(zoomLevel, 0, MaxZoom) / (double)MaxZoom);
 
     /// <summary>The side of the grid square the game draws at this zoom, in metres.</summary>
     public int SquareMeters(int mapSizeKm, int zoomLevel, int screenHeightPixels, IReadOnlyDictionary<int, double> calibratedScales)
