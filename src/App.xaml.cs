@@ -1,5 +1,6 @@
 using System.Net.Http;
 using System.Windows;
+using PubgRecoilController.Input;
 using PubgRecoilController.Services;
 using PubgRecoilController.Services.Network;
 using PubgRecoilController.ViewModels;
@@ -49,6 +50,18 @@ public partial class App : Application
         var review = new ReviewViewModel(api, _license, settings);
         var support = new SupportViewModel(api, _license, alerts, account, review);
         var networkView = new NetworkSettingsViewModel(settings, router);
+        // Map: the input hooks run while the main window lives; their work leaves the hook callback at once.
+        var mouse = new MouseCaptureService();
+        var keys = new KeyboardHookService();
+        UsageCounters.Attach(settings);
+        var map = new MapViewModel(api, _license, mouse, settings, new GameWindowService());
+        _ = new MapDistanceToastService(map);
+        mouse.Wheel += (delta, x, y) => Dispatcher.InvokeAsync(() =>
+        {
+            if (map.IsMapModeActive) map.HandleWheel(delta, x, y);
+        });
+        keys.KeyPressed += key => Dispatcher.InvokeAsync(() => map.OnHotkey(key));
+        _ = SecretRoomCatalog.LoadAsync(api);
 
         var pages = new Dictionary<string, object>
         {
@@ -57,9 +70,22 @@ public partial class App : Application
             ["winter"] = winter,
             ["support"] = support,
             ["network"] = networkView,
+            ["map"] = map,
         };
         _main = new MainWindow(appearance, _license, pages);
+        _main.SourceInitialized += (_, _) =>
+        {
+            mouse.Start();
+            keys.Start();
+        };
+        Exit += (_, _) =>
+        {
+            mouse.Stop();
+            keys.Stop();
+        };
         _main.AttachSupport(alerts, review);
+        // The review card waits while the program (F1) is on.
+        review.IsEngineRunning = () => map.IsProgramActive;
         // The review check starts when a licence becomes active (the restore below or a later
         // activation). A session refresh raises SessionChanged too, so it does not restart on those.
         var reviewStarted = false;
@@ -77,6 +103,7 @@ public partial class App : Application
             // Award texts are built when the summary loads, so they load again in the new language.
             if (awards.HasData || awards.Error.Length > 0) awards.LoadCommand.Execute(null);
             support.RefreshLocalization();
+            map.RefreshLocalization();
             _status?.ViewModel.RefreshLocalization();
         };
         _license.SessionChanged += (_, _) => Dispatcher.InvokeAsync(() => licenseView.RefreshState(loadDevices: false));

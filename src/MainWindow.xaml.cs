@@ -66,14 +66,8 @@ public partial class MainWindow : Window
         ExpiryNotice.Visibility = Visibility.Visible;
     }
 
-    /// <summary>
-    /// The program's on/off (F1) state; the map page sets it. The review card waits while it is on.
-    /// </summary>
-    public bool ProgramActive { get; set; }
-
     public void AttachSupport(ClientAlertService alerts, ReviewViewModel review)
     {
-        review.IsEngineRunning = () => ProgramActive;
         ReviewCard.DataContext = review;
         // The badge stays until the support page is opened; an answer arriving while it is open needs none.
         alerts.SupportAnswered += (_, _) => SupportBadge.Visibility = OnSupport ? Visibility.Collapsed : Visibility.Visible;
