@@ -35,15 +35,19 @@ public partial class App : Application
         var api = new ApiClient(http);
         _license = new LicenseManager(api, storage, identity, settings, Version);
         var licenseView = new LicenseViewModel(_license, identity, settings);
+        var equalizer = new EqualizerViewModel(settings, new EqualizerApoService());
 
         var pages = new Dictionary<string, object>
         {
-            ["license"] = licenseView
+            ["license"] = licenseView,
+            ["equalizer"] = equalizer
         };
         _main = new MainWindow(appearance, _license, pages);
+        EqualizerHotkeys.Attach(_main, equalizer);
         localization.LanguageChanged += (_, _) =>
         {
             licenseView.RefreshLocalization();
+            equalizer.RefreshLocalization();
             _status?.ViewModel.RefreshLocalization();
         };
         _license.SessionChanged += (_, _) => Dispatcher.InvokeAsync(() => licenseView.RefreshState(loadDevices: false));

@@ -19,6 +19,12 @@ public sealed class ClientSettings
     public bool SecretRoomsEnabled { get; set; }
     public string? SecretRoomsMap { get; set; }
     public Dictionary<string, int[]> MapGridCorners { get; set; } = [];
+    public List<EqualizerCustomPreset> EqualizerCustomPresets { get; set; } = [];
+    // Device GUID → preset id, and hotkey slot index → preset id.
+    public Dictionary<string, string> EqualizerDevicePresets { get; set; } = [];
+    public Dictionary<int, string> EqualizerSlotPresets { get; set; } = [];
+    public string? EqualizerPreset { get; set; }
+    public string? EqualizerDevice { get; set; }
 }
 
 /// <summary>

@@ -116,5 +116,25 @@ internal static class LocalizationTexts
         ["Network.Route.SystemProxy"] = ("System proxy {0}", "Системный прокси {0}"),
         ["Network.Route.CustomProxy"] = ("Proxy {0}", "Прокси {0}"),
         ["Network.Route.Direct"] = ("Direct", "Напрямую"),
+
+        // Equalizer view
+        ["Equalizer.Status.NotInstalled"] = ("Equalizer APO is not installed. Install it and choose your device in its Configurator.", "Equalizer APO не установлен. Установите его и выберите устройство в Configurator."),
+        ["Equalizer.Status.NoDevice"] = ("Equalizer APO is not enabled for any device. Choose one in its Configurator.", "Equalizer APO не включён ни для одного устройства. Выберите его в Configurator."),
+        ["Equalizer.Status.Ready"] = ("Equalizer APO is ready: {0}", "Equalizer APO готов: {0}"),
+        ["Equalizer.Presets"] = ("Presets", "Пресеты"),
+        ["Equalizer.Preamp"] = ("Preamp", "Предусилитель"),
+        ["Equalizer.Curve"] = ("Frequency response", "Частотная характеристика"),
+        ["Equalizer.PeakWarning"] = ("The curve peaks at {0} dB and may clip: lower the preamp.", "Пик кривой {0} дБ, возможны искажения: снизьте предусилитель."),
+        ["Equalizer.CustomName"] = ("Name for a custom preset", "Название своего пресета"),
+        ["Equalizer.SaveCustom"] = ("Save as preset", "Сохранить как пресет"),
+        ["Equalizer.CustomHint"] = ("Your own preset.", "Ваш пресет."),
+        ["Equalizer.CustomDefaultName"] = ("My preset {0}", "Мой пресет {0}"),
+        ["Equalizer.CustomSaved"] = ("Preset \"{0}\" saved.", "Пресет «{0}» сохранён."),
+        ["Equalizer.CustomLimit"] = ("At most {0} custom presets: delete one first.", "Не больше {0} своих пресетов: сначала удалите один."),
+        ["Equalizer.WriteFailed"] = ("Could not write the Equalizer APO config: {0}", "Не удалось записать настройки Equalizer APO: {0}"),
+        ["Equalizer.Devices"] = ("Devices", "Устройства"),
+        ["Equalizer.Hotkeys"] = ("Hotkeys", "Горячие клавиши"),
+        ["Equalizer.HotkeysHint"] = ("Pressing a key applies its preset, also in game.", "Клавиша применяет свой пресет, в том числе в игре."),
+        ["Equalizer.Slot"] = ("Slot {0}", "Слот {0}"),
     };
 }
