@@ -62,6 +62,7 @@ public partial class App : Application
         });
         keys.KeyPressed += key => Dispatcher.InvokeAsync(() => map.OnHotkey(key));
         _ = SecretRoomCatalog.LoadAsync(api);
+        var equalizer = new EqualizerViewModel(settings, new EqualizerApoService());
 
         var pages = new Dictionary<string, object>
         {
@@ -71,8 +72,10 @@ public partial class App : Application
             ["support"] = support,
             ["network"] = networkView,
             ["map"] = map,
+            ["equalizer"] = equalizer,
         };
         _main = new MainWindow(appearance, _license, pages);
+        EqualizerHotkeys.Attach(_main, equalizer);
         _main.SourceInitialized += (_, _) =>
         {
             mouse.Start();
@@ -104,6 +107,7 @@ public partial class App : Application
             if (awards.HasData || awards.Error.Length > 0) awards.LoadCommand.Execute(null);
             support.RefreshLocalization();
             map.RefreshLocalization();
+            equalizer.RefreshLocalization();
             _status?.ViewModel.RefreshLocalization();
         };
         _license.SessionChanged += (_, _) => Dispatcher.InvokeAsync(() => licenseView.RefreshState(loadDevices: false));
