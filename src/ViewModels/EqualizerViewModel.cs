@@ -14,8 +14,9 @@ public sealed partial class EqualizerViewModel : ObservableObject
     // The view stretches this box; ±15 dB spans its height, 0 dB in the middle.
     private const double PlotWidth = 600, PlotHeight = 160, PlotRange = 15;
     private const int PlotPoints = 120;
-    // Global hotkeys need a modifier so the bare keys still reach the game.
-    private static readonly string[] SlotKeys = ["Ctrl+F1", "Ctrl+F2", "Ctrl+F3"];
+    // Global hotkeys need a modifier so the bare keys still reach the game; F1-F5 belong to the
+    // program's own keyboard hook, which reacts to them whatever the modifiers.
+    private static readonly string[] SlotKeys = ["Ctrl+F6", "Ctrl+F7", "Ctrl+F8"];
     private readonly ClientSettingsService _settings;
     private readonly EqualizerApoService _apo;
     private List<EqualizerBand> _layout = EqualizerMath.DefaultLayout();
