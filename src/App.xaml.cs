@@ -15,6 +15,7 @@ public partial class App : Application
     public static string Version { get; } = typeof(App).Assembly.GetName().Version?.ToString(3) ?? "0.0.0";
 
     private LicenseManager _license = null!;
+    private LicenseViewModel _licenseView = null!;
     private MainWindow? _main;
     private ServerStatusWindow? _status;
 
@@ -34,7 +35,7 @@ public partial class App : Application
         };
         var api = new ApiClient(http);
         _license = new LicenseManager(api, storage, identity, settings, Version);
-        var licenseView = new LicenseViewModel(_license, identity, settings);
+        var licenseView = _licenseView = new LicenseViewModel(_license, identity, settings);
 
         var pages = new Dictionary<string, object>
         {
@@ -51,7 +52,6 @@ public partial class App : Application
 
         await licenseView.InitializeAsync();
         var connected = await _license.TryRestoreAsync();
-        licenseView.RefreshState();
         if (connected || _license.LastRestoreOutcome == Models.LicenseRestoreOutcome.TwoFactorRequired) ShowMain(null);
         else if (_license.LastRestoreOutcome == Models.LicenseRestoreOutcome.ServerUnavailable) ShowServerStatus(isStartup: true);
         else ShowMain("license");
@@ -60,6 +60,9 @@ public partial class App : Application
     private void ShowMain(string? page)
     {
         CloseServerStatus();
+        // A full refresh: the session may have come back through the server-status window, whose
+        // SessionChanged refresh does not load the devices.
+        _licenseView.RefreshState();
         if (page is not null) _main!.Navigate(page);
         MainWindow = _main;
         _main!.Show();

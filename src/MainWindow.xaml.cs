@@ -56,8 +56,10 @@ public partial class MainWindow : Window
 
     private void ObserveExpiry()
     {
-        if (!_license.IsActive || _license.RuntimeExpiresAt is not { } until) return;
-        if (_expiry.Observe(_license.LicenseKey, (long)(until - ServerClock.UtcNow).TotalSeconds) is not { } left) return;
+        var seconds = _license.IsActive && _license.RuntimeExpiresAt is { } until ? (long)(until - ServerClock.UtcNow).TotalSeconds : (long?)null;
+        // A renewal or sign-out takes an earlier warning away.
+        if (seconds is null || seconds > AccessExpiryTracker.Thresholds[0]) ExpiryNotice.Visibility = Visibility.Collapsed;
+        if (seconds is null || _expiry.Observe(_license.LicenseKey, seconds.Value) is not { } left) return;
         var english = LocalizationService.Instance.IsEnglish;
         ExpiryNotice.Text = left == 0
             ? english ? "Your access has expired. Renew it on the licence page." : "Доступ закончился. Продлите его на странице лицензии."
