@@ -17,6 +17,7 @@ public partial class App : Application
     public static string Version { get; } = typeof(App).Assembly.GetName().Version?.ToString(3) ?? "0.0.0";
 
     private LicenseManager _license = null!;
+    private LicenseViewModel _licenseView = null!;
     private MainWindow? _main;
     private ServerStatusWindow? _status;
 
@@ -38,7 +39,7 @@ public partial class App : Application
         };
         var api = new ApiClient(http);
         _license = new LicenseManager(api, storage, identity, settings, Version);
-        var licenseView = new LicenseViewModel(_license, identity, settings);
+        var licenseView = _licenseView = new LicenseViewModel(_license, identity, settings);
         var account = new AccountViewModel(api, _license);
         var awards = new AwardsViewModel(api, new AwardImageCache(api), _license);
         var profile = new ProfileViewModel(account, licenseView, awards);
@@ -115,7 +116,6 @@ public partial class App : Application
 
         await licenseView.InitializeAsync();
         var connected = await _license.TryRestoreAsync();
-        licenseView.RefreshState();
         if (connected || _license.LastRestoreOutcome == Models.LicenseRestoreOutcome.TwoFactorRequired) ShowMain(null);
         else if (_license.LastRestoreOutcome == Models.LicenseRestoreOutcome.ServerUnavailable) ShowServerStatus(isStartup: true);
         else ShowMain("license");
@@ -127,6 +127,9 @@ public partial class App : Application
     private void ShowMain(string? page)
     {
         CloseServerStatus();
+        // A full refresh: the session may have come back through the server-status window, whose
+        // SessionChanged refresh does not load the devices.
+        _licenseView.RefreshState();
         if (page is not null) _main!.Navigate(page);
         MainWindow = _main;
         _main!.Show();
