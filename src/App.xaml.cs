@@ -61,6 +61,9 @@ public partial class App : Application
             if (map.IsMapModeActive) map.HandleWheel(delta, x, y);
         });
         keys.KeyPressed += key => Dispatcher.InvokeAsync(() => map.OnHotkey(key));
+        // At the ALT+RMB point's own priority, so a quick release cannot end the path before that point joins it.
+        keys.AltReleased += () => Dispatcher.InvokeAsync(map.EndMeasurementPath, System.Windows.Threading.DispatcherPriority.Input);
+        PrecisionLoupeWindow.Attach(map);
         _ = SecretRoomCatalog.LoadAsync(api);
         var equalizer = new EqualizerViewModel(settings, new EqualizerApoService());
 

@@ -13,16 +13,19 @@ public enum MapKey
     SecretRooms = 0xC0   // ` (Ё): show or hide the secret rooms
 }
 
-/// <summary>Low-level keyboard hook reporting the first press of each MapKey; held-key repeats are dropped.</summary>
+/// <summary>Low-level keyboard hook reporting the first press of each MapKey (held-key repeats are dropped) and every ALT release.</summary>
 public sealed class KeyboardHookService
 {
-    private const int WmKeyDown = 0x100, WmKeyUp = 0x101, WmSysKeyDown = 0x104, WmSysKeyUp = 0x105;
+    private const int WmKeyDown = 0x100, WmKeyUp = 0x101, WmSysKeyDown = 0x104, WmSysKeyUp = 0x105, VkMenu = 0x12, VkLMenu = 0xA4, VkRMenu = 0xA5;
     private readonly LowLevelHook _hook;
     private readonly HashSet<int> _down = [];
 
     public KeyboardHookService() => _hook = new LowLevelHook(LowLevelHook.Keyboard, OnKey);
 
     public event Action<MapKey>? KeyPressed;
+
+    /// <summary>The last ALT held went up: the map's open measurement path ends there.</summary>
+    public event Action? AltReleased;
 
     public void Start() => _hook.Start();
 
@@ -31,7 +34,13 @@ public sealed class KeyboardHookService
     private void OnKey(int message, IntPtr data)
     {
         var key = Marshal.ReadInt32(data);
-        if (message is WmKeyUp or WmSysKeyUp) _down.Remove(key);
+        if (message is WmKeyUp or WmSysKeyUp)
+        {
+            _down.Remove(key);
+            if (IsAlt(key) && !_down.Any(IsAlt)) AltReleased?.Invoke();
+        }
         else if (message is WmKeyDown or WmSysKeyDown && _down.Add(key) && Enum.IsDefined((MapKey)key)) KeyPressed?.Invoke((MapKey)key);
     }
+
+    private static bool IsAlt(int key) => key is VkMenu or VkLMenu or VkRMenu;
 }

@@ -179,6 +179,9 @@ internal static class LocalizationTexts
         ["Map.NotCalibrated"] = ("not calibrated", "не откалиброван"),
         ["Map.SecretRooms"] = ("Show secret rooms over the map", "Показывать секретные комнаты на карте"),
         ["Map.Region"] = ("Region", "Регион"),
+        ["Map.MeasuredDistance"] = ("Measured distance, m:", "Измеренное расстояние, м:"),
+        ["Map.CalibrationPass"] = ("Calibration pass running · F5 stops it", "Идёт проход калибровки · F5 — остановить"),
+        ["Map.PrecisionCorner"] = ("Corner {0}", "Угол {0}"),
         ["Map.Keys"] = ("Keys: F1 program on/off · M map mode (in the game) · ALT + RMB points · wheel zoom · F5 calibration pass · F2 next map · F3 clear points · ` show/hide secret rooms", "Клавиши: F1 вкл./выкл. программы · M режим карты (в игре) · ALT + ПКМ точки · колесо зум · F5 проход калибровки · F2 следующая карта · F3 очистить точки · Ё показать/скрыть секретные комнаты"),
         // Equalizer view
         ["Equalizer.Status.NotInstalled"] = ("Equalizer APO is not installed. Install it and choose your device in its Configurator.", "Equalizer APO не установлен. Установите его и выберите устройство в Configurator."),

@@ -50,8 +50,8 @@ public static class MapGridDetector
         return mean > 0 && bins[best] / mean >= MinContrast ? best : null;
     }
 
-    // 32-bit BGRA rows, top-down, copied from the screen with GDI.
-    private static int[]? Capture(int left, int top, int width, int height)
+    // 32-bit BGRA rows, top-down, copied from the screen with GDI; the precision loupe shares it.
+    internal static int[]? Capture(int left, int top, int width, int height)
     {
         var screen = GetDC(IntPtr.Zero);
         var memory = CreateCompatibleDC(screen);

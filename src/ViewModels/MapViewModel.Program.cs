@@ -1,3 +1,4 @@
+using System.ComponentModel;
 using PubgRecoilController.Input;
 
 namespace PubgRecoilController.ViewModels;
@@ -8,6 +9,13 @@ public partial class MapViewModel
     public bool IsProgramActive => _programActive;
 
     private bool HasCalibration() => PixelsPerKm(ZoomLevel).HasValue;
+
+    // IsCalibrationActive reads a plain field that changes where CanUsePrecisionCalibration is re-raised, so it follows that.
+    protected override void OnPropertyChanged(PropertyChangedEventArgs e)
+    {
+        base.OnPropertyChanged(e);
+        if (e.PropertyName == nameof(CanUsePrecisionCalibration)) base.OnPropertyChanged(new PropertyChangedEventArgs(nameof(IsCalibrationActive)));
+    }
 
     /// <summary>Runs a key from the keyboard hook. M is the game's own map key, so it counts only while the game is in front.</summary>
     public void OnHotkey(MapKey key)
