@@ -8,25 +8,12 @@ namespace PubgRecoilController.Tests;
 
 public class ApiClientTests
 {
-    private sealed class Server : HttpMessageHandler
-    {
-        public Func<HttpResponseMessage> Answer = () => new(HttpStatusCode.OK);
-        public string? Seen;
-
-        protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken)
-        {
-            Seen = $"{request.Method} {request.RequestUri!.AbsoluteUri} {request.Headers.Authorization}";
-            return Task.FromResult(Answer());
-        }
-    }
-
-    private readonly Server _server = new();
+    private readonly FakeServer _server = new();
     private readonly ApiClient _api;
 
     public ApiClientTests() => _api = new(new HttpClient(_server) { BaseAddress = new Uri("http://127.0.0.1/api/") }) { SessionToken = "secret" };
 
-    private void Answer(HttpStatusCode status, string body) =>
-        _server.Answer = () => new(status) { Content = new StringContent(body, Encoding.UTF8, "application/json") };
+    private void Answer(HttpStatusCode status, string body) => _server.AnswerJson(status, body);
 
     [Fact]
     public async Task MaintenanceAnswerCarriesItsNotice()

@@ -1,3 +1,4 @@
+using System.Net.Http;
 using PubgRecoilController.Interfaces;
 using PubgRecoilController.Models;
 using PubgRecoilController.Services;
@@ -67,6 +68,25 @@ internal sealed class FakeApi : IApiClient
     public Task<WinterCasePairingDto> PairWinterCaseAsync(CancellationToken c) => Run<WinterCasePairingDto>(nameof(PairWinterCaseAsync));
     public Task<WinterCaseDto> OpenWinterCaseAsync(CancellationToken c) => Run<WinterCaseDto>(nameof(OpenWinterCaseAsync));
     public Task<WinterCaseDto> ClaimWinterCaseReviewAsync(string body, int rating, bool publish, CancellationToken c) => Run<WinterCaseDto>(nameof(ClaimWinterCaseReviewAsync), body, rating, publish);
+}
+
+/// <summary>
+/// Stands where the API server would under the real ApiClient: records the last request and
+/// gives the set answer.
+/// </summary>
+internal sealed class FakeServer : HttpMessageHandler
+{
+    public Func<HttpResponseMessage> Answer = () => new(System.Net.HttpStatusCode.OK);
+    public string? Seen;
+
+    public void AnswerJson(System.Net.HttpStatusCode status, string body) =>
+        Answer = () => new(status) { Content = new StringContent(body, System.Text.Encoding.UTF8, "application/json") };
+
+    protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken)
+    {
+        Seen = $"{request.Method} {request.RequestUri!.AbsoluteUri} {request.Headers.Authorization}";
+        return Task.FromResult(Answer());
+    }
 }
 
 /// <summary>

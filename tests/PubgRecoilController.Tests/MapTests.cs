@@ -72,7 +72,8 @@ public class MapTests
     public async Task CatalogLoadsTheRouteAnswerAndRaisesLoaded()
     {
         const string answer = """[{"id":"salt-reach","name":"Salt Reach","size":"4x4","sizeGroup":"4 × 4 km","rooms":[{"name":"Brine works","x":0.9,"y":1.4}]}]""";
-        var handler = new Answer(answer);
+        var handler = new FakeServer();
+        handler.AnswerJson(HttpStatusCode.OK, answer);
         var api = new ApiClient(new HttpClient(handler) { BaseAddress = new Uri("http://127.0.0.1/api/") });
         var loaded = 0;
         void OnLoaded() => loaded++;
@@ -80,21 +81,10 @@ public class MapTests
         try { await SecretRoomCatalog.LoadAsync(api); }
         finally { SecretRoomCatalog.Loaded -= OnLoaded; }
 
-        Assert.Equal("/api/map/secret-rooms", handler.Path);
+        Assert.Equal("GET http://127.0.0.1/api/map/secret-rooms ", handler.Seen);
         Assert.Equal(1, loaded);
         var map = SecretRoomCatalog.Find("SALT-REACH");
         Assert.Equal(new SecretRoom("Brine works", 0.9, 1.4), Assert.Single(map!.Rooms));
         Assert.Equal(("4x4", "4 × 4 km"), (map.Size, map.SizeGroup));
-    }
-
-    private sealed class Answer(string json) : HttpMessageHandler
-    {
-        public string? Path { get; private set; }
-
-        protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken)
-        {
-            Path = request.RequestUri!.AbsolutePath;
-            return Task.FromResult(new HttpResponseMessage(HttpStatusCode.OK) { Content = new StringContent(json, Encoding.UTF8, "application/json") });
-        }
     }
 }
