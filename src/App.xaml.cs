@@ -79,12 +79,13 @@ public partial class App : Application
             ["equalizer"] = equalizer,
         };
         _main = new MainWindow(appearance, _license, pages);
-        EqualizerHotkeys.Attach(_main, equalizer);
         _main.SourceInitialized += (_, _) =>
         {
             mouse.Start();
             keys.Start();
         };
+        // After the handler above: attaching creates the window handle, which raises SourceInitialized once.
+        EqualizerHotkeys.Attach(_main, equalizer);
         Exit += (_, _) =>
         {
             mouse.Stop();

@@ -73,7 +73,7 @@ public sealed class AwardImageCache
 
     private static bool IsBadImage(Exception ex) => ex is NotSupportedException or FileFormatException or ArgumentException;
 
-    private static ImageSource Decode(byte[] bytes)
+    internal static ImageSource Decode(byte[] bytes)
     {
         var image = new BitmapImage();
         image.BeginInit();

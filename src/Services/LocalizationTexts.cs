@@ -14,8 +14,6 @@ internal static class LocalizationTexts
         ["Nav.Map"] = ("Map", "Карта"),
         ["Nav.Equalizer"] = ("Equalizer", "Эквалайзер"),
         ["Appearance.Theme"] = ("Theme", "Тема"),
-        ["Appearance.Accent"] = ("Accent", "Акцент"),
-        ["Appearance.Language"] = ("Language", "Язык"),
         ["Appearance.LanguageToggle"] = ("Русский", "English"),
 
         // Theme

@@ -11,7 +11,6 @@ public sealed class MapViewportTracker
     public bool IsReady { get; private set; }
     public Rect Viewport { get; private set; } = Rect.Empty;
     public double Scale { get; private set; }
-    public int ZoomLevel { get; private set; }
 
     /// <summary>Zoom 0 shows the whole map: its square starts at the stored grid corner, or is centred on the screen.</summary>
     public void ResetToWholeMap(int screenWidth, int screenHeight, int mapSizeKm, double pixelsPerKm, Point? gridCorner)
@@ -20,7 +19,6 @@ public sealed class MapViewportTracker
         var corner = gridCorner ?? new Point((screenWidth - side) / 2, (screenHeight - side) / 2);
         Viewport = new Rect(corner.X, corner.Y, side, side);
         Scale = pixelsPerKm;
-        ZoomLevel = 0;
         IsReady = side > 0;
     }
 
@@ -32,7 +30,6 @@ public sealed class MapViewportTracker
         Viewport = new Rect(anchor.X - (anchor.X - Viewport.X) * factor, anchor.Y - (anchor.Y - Viewport.Y) * factor,
             Viewport.Width * factor, Viewport.Height * factor);
         Scale = pixelsPerKm;
-        ZoomLevel = zoomLevel;
     }
 
     public void Pan(int dx, int dy)

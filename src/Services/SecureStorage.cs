@@ -39,7 +39,11 @@ public sealed class SecureStorage(string folder)
         await File.WriteAllBytesAsync(PathOf(key), Protect(JsonSerializer.SerializeToUtf8Bytes(value)), cancellationToken);
     }
 
-    public void Remove(string key) => File.Delete(PathOf(key));
+    public void Remove(string key)
+    {
+        // File.Delete throws when the folder itself is missing, as before anything was saved.
+        if (File.Exists(PathOf(key))) File.Delete(PathOf(key));
+    }
 
     private string PathOf(string key) => Path.Combine(_folder, key + ".bin");
 }

@@ -55,13 +55,7 @@ public partial class SupportView : UserControl
         {
             try
             {
-                var bitmap = new BitmapImage();
-                bitmap.BeginInit();
-                bitmap.CacheOption = BitmapCacheOption.OnLoad;
-                bitmap.StreamSource = new MemoryStream(await Model.ReadImageAsync(url, CancellationToken.None));
-                bitmap.EndInit();
-                bitmap.Freeze();
-                _images[url] = source = bitmap;
+                _images[url] = source = AwardImageCache.Decode(await Model.ReadImageAsync(url, CancellationToken.None));
             }
             // An image that cannot be fetched or decoded stays empty; the text of the message still shows.
             catch (Exception ex) when (ex is ApiException or HttpRequestException or OperationCanceledException

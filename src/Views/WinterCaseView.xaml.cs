@@ -60,6 +60,9 @@ public partial class WinterCaseView : UserControl
 
     private void OnCopyKey(object sender, RoutedEventArgs e)
     {
-        if (Model is { HasGiftKey: true } model) Clipboard.SetText(model.GiftKey);
+        if (Model is not { HasGiftKey: true } model) return;
+        // The clipboard is shared with other programs; a busy one must not crash the page.
+        try { Clipboard.SetText(model.GiftKey); }
+        catch (System.Runtime.InteropServices.ExternalException) { }
     }
 }
