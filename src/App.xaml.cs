@@ -31,7 +31,18 @@ public partial class App : Application
         var storage = new SecureStorage();
         var identity = new DeviceIdentityService(storage);
         var router = new ConnectionRouter(settings, storage);
-        var apiBase = ApiEndpointPolicy.ResolveBaseAddress();
+        Uri apiBase;
+        try
+        {
+            apiBase = ApiEndpointPolicy.ResolveBaseAddress();
+        }
+        catch (InvalidOperationException ex)
+        {
+            // A refused PUBGRC_API_URL: say why instead of dying inside async void with no window.
+            MessageBox.Show(ex.Message, "PUBG URC", MessageBoxButton.OK, MessageBoxImage.Error);
+            Shutdown();
+            return;
+        }
         var http = new HttpClient(new DeviceProofHandler(identity) { InnerHandler = router.CreateHandler(apiBase) })
         {
             BaseAddress = apiBase,

@@ -15,6 +15,8 @@ public partial class MainWindow : Window
     private readonly AccessExpiryTracker _expiry = new();
     // Ticks often enough for the shortest warning threshold (10 seconds).
     private readonly DispatcherTimer _clock = new() { Interval = TimeSpan.FromSeconds(5) };
+    // Kept so a language switch renders the shown expiry notice again.
+    private int _noticeSeconds;
 
     public MainWindow(AppearanceService appearance, LicenseManager license, IReadOnlyDictionary<string, object> pages)
     {
@@ -23,7 +25,11 @@ public partial class MainWindow : Window
         _license = license;
         _pages = pages;
         ShowAccents();
-        LocalizationService.Instance.LanguageChanged += (_, _) => ShowAccents();
+        LocalizationService.Instance.LanguageChanged += (_, _) =>
+        {
+            ShowAccents();
+            if (ExpiryNotice.Visibility == Visibility.Visible) ShowExpiryNotice(_noticeSeconds);
+        };
         _clock.Tick += (_, _) => ObserveExpiry();
         _clock.Start();
         Navigation.SelectedIndex = 0;
@@ -60,11 +66,18 @@ public partial class MainWindow : Window
         var seconds = _license.IsActive && _license.RuntimeExpiresAt is { } until ? (long)(until - ServerClock.UtcNow).TotalSeconds : (long?)null;
         // A renewal or sign-out takes an earlier warning away.
         if (seconds is null || seconds > AccessExpiryTracker.Thresholds[0]) ExpiryNotice.Visibility = Visibility.Collapsed;
-        if (seconds is null || _expiry.Observe(_license.LicenseKey, seconds.Value) is not { } left) return;
+        if (seconds is null || _expiry.Observe(_license.LicenseKey, seconds.Value) is null) return;
+        // The time really left, not the threshold that was crossed; at or past expiry it is 0.
+        ShowExpiryNotice((int)Math.Max(seconds.Value, 0));
+    }
+
+    private void ShowExpiryNotice(int left)
+    {
+        _noticeSeconds = left;
         var english = LocalizationService.Instance.IsEnglish;
         ExpiryNotice.Text = left == 0
             ? english ? "Your access has expired. Renew it on the licence page." : "Доступ закончился. Продлите его на странице лицензии."
-            : english ? $"Your access ends in {Remaining(left, english)}." : $"Доступ закончится через {Remaining(left, english)}.";
+            : english ? $"Your access ends in {Remaining(left, english)}." : $"Доступ закончится через {Remaining(left, english)}";
         ExpiryNotice.Visibility = Visibility.Visible;
     }
 

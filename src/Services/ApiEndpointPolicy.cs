@@ -5,12 +5,17 @@ public static class ApiEndpointPolicy
     private static readonly HashSet<string> ProductionHosts = new(StringComparer.OrdinalIgnoreCase) { "recoil-api.example", "www.recoil-api.example", "recoil-shop.example", "www.recoil-shop.example" };
 
     /// <summary>
-    /// PUBGRC_API_URL points the program at another API, such as the local stand-in; it passes the
-    /// same checks as any address, so only a listed HTTPS host or loopback HTTP is accepted.
+    /// In Debug builds PUBGRC_API_URL points the program at another API, such as the local stand-in;
+    /// it passes the same checks as any address, so only a listed HTTPS host or loopback HTTP is
+    /// accepted. A Release build always uses the production address.
     /// </summary>
     public static Uri ResolveBaseAddress()
     {
+#if DEBUG
         var configured = Environment.GetEnvironmentVariable("PUBGRC_API_URL");
+#else
+        string? configured = null;
+#endif
         if (string.IsNullOrWhiteSpace(configured))
         {
             return new Uri("https://recoil-api.example/api/", UriKind.Absolute);
