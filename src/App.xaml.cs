@@ -105,12 +105,17 @@ public partial class App : Application
         _main.AttachSupport(alerts, review);
         // The review card waits while the program (F1) is on.
         review.IsEngineRunning = () => map.IsProgramActive;
-        // The review check starts when a licence becomes active (the restore below or a later
-        // activation). A session refresh raises SessionChanged too, so it does not restart on those.
+        // The review check and the support poll (the unread badge's source) start when a licence
+        // becomes active (the restore below or a later activation), whether or not the support page
+        // is ever opened. A session refresh raises SessionChanged too, so they do not restart on those.
         var reviewStarted = false;
         _license.SessionChanged += (_, _) => Dispatcher.InvokeAsync(() =>
         {
-            if (_license.IsActive && !reviewStarted) review.Start();
+            if (_license.IsActive && !reviewStarted)
+            {
+                review.Start();
+                _ = support.InitializeAsync();
+            }
             reviewStarted = _license.IsActive;
         });
         Exit += (_, _) => support.Dispose();

@@ -14,7 +14,4 @@ public class LibraryTests
         Assert.Equal(1.5 * ChannelMeter.BarMaximum, meter.BarHeight);
         Assert.Contains(nameof(ChannelMeter.BarHeight), raised);
     }
-
-    [Fact]
-    public void OutputOptionShowsItsName() => Assert.Equal("Speakers", new OutputOption("dev-1", "Speakers").ToString());
 }

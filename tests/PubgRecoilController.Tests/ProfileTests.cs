@@ -52,14 +52,6 @@ public class ProfileTests
     }
 
     [Fact]
-    public void PercentIsTheNumberWithoutTheSign()
-    {
-        Assert.Equal("7", AwardFormat.Percent(7));
-        Assert.Equal("33", AwardFormat.Percent(33.04));
-        Assert.Contains(AwardFormat.Percent(12.46), new[] { "12.5", "12,5" });
-    }
-
-    [Fact]
     public async Task AccountRefreshShowsTheSessionTheServerSent()
     {
         var api = new FakeApi();

@@ -63,13 +63,23 @@ public class SupportTests : IDisposable
     }
 
     [Fact]
-    public async Task ReplyIsRefusedOnClosedTicket()
+    public async Task ReplyIsSentOnOpenTicketAndRefusedOnClosedTicket()
     {
         var support = Support();
-        support.SelectTicketCommand.Execute(Ticket(1, "closed"));
+        _api.On[nameof(IApiClient.ReplySupportTicketWithImagesAsync)] = _ => null;
+        support.SelectTicketCommand.Execute(Ticket(1));
+        support.AttachFiles([Png()]);
+        support.Reply = " hello ";
+        await support.SendReplyCommand.ExecuteAsync(null);
+        var args = _api.Calls.Single(c => c.Name == nameof(IApiClient.ReplySupportTicketWithImagesAsync)).Args;
+        Assert.Equal((1L, "hello"), ((long)args[0]!, (string)args[1]!));
+        Assert.Single((SupportImageUpload[])args[2]!);
+        Assert.Equal(("", 0), (support.Reply, support.PendingImages.Count));
+
+        support.SelectTicketCommand.Execute(Ticket(2, "closed"));
         support.Reply = "hello";
         await support.SendReplyCommand.ExecuteAsync(null);
-        Assert.Equal(0, _api.Count(nameof(IApiClient.ReplySupportTicketWithImagesAsync)));
+        Assert.Equal(1, _api.Count(nameof(IApiClient.ReplySupportTicketWithImagesAsync)));
     }
 
     [Fact]
