@@ -14,7 +14,8 @@ public sealed class ClientSettings
     public string? NetworkMode { get; set; }
     public string? ProxyScheme { get; set; }
     public string? ProxyHost { get; set; }
-    public int ProxyPort { get; set; }
+    // The network page's own default, so a fresh install does not show port 0.
+    public int ProxyPort { get; set; } = 1080;
     public string? ProxyUser { get; set; }
     public bool SecretRoomsEnabled { get; set; }
     public string? SecretRoomsMap { get; set; }

@@ -108,6 +108,20 @@ public class ConnectionRouterTests
         router.Reset();
         await Assert.ThrowsAsync<HttpRequestException>(() => http.GetAsync("status"));
     }
+
+    [Fact]
+    public async Task CustomProxyModeWithAnUnusableProxyNeverGoesDirect()
+    {
+        using var api = new LocalHttp();
+        var (router, settings) = Net.Router();
+        Net.UseProxy(settings.Current, "CustomProxy", 18080);
+        settings.Current.ProxyHost = "127.0.0.1:18080";
+        var apiBase = new Uri($"http://127.0.0.1:{api.Port}/api/");
+        using var http = new HttpClient(router.CreateHandler(apiBase)) { BaseAddress = apiBase };
+
+        await Assert.ThrowsAsync<HttpRequestException>(() => http.GetAsync("status"));
+        Assert.False((await router.ProbeAsync(apiBase)).Single(p => p.Route.Kind == RouteKind.CustomProxy).Ok);
+    }
 }
 
 [CollectionDefinition(nameof(NetworkSettingsTests), DisableParallelization = true)]
@@ -123,8 +137,9 @@ public sealed class NetworkSettingsTests : IDisposable
 
     public NetworkSettingsTests()
     {
-        // Port 80 on loopback: the only plain-HTTP address the endpoint policy accepts; nothing listens there.
-        Environment.SetEnvironmentVariable("PUBGRC_API_URL", "http://localhost/api/");
+        // Port 80 on loopback, the only plain-HTTP port the endpoint policy accepts; 127.0.0.2, not
+        // localhost where the README starts the stand-in, so nothing listens there.
+        Environment.SetEnvironmentVariable("PUBGRC_API_URL", "http://127.0.0.2/api/");
         (_router, _settings) = Net.Router();
         _settings.Current.ProxyPort = 3128;
         _model = new NetworkSettingsViewModel(_settings, _router);
