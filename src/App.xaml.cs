@@ -66,17 +66,19 @@ public partial class App : Application
         var mouse = new MouseCaptureService();
         var keys = new KeyboardHookService();
         UsageCounters.Attach(settings);
-        var map = new MapViewModel(api, _license, mouse, settings, new GameWindowService());
+        var game = new GameWindowService();
+        var map = new MapViewModel(api, _license, mouse, settings, game);
         _ = new MapDistanceToastService(map);
+        // Like map clicks, the wheel zooms only while the game is in front, not over other windows.
         mouse.Wheel += (delta, x, y) => Dispatcher.InvokeAsync(() =>
         {
-            if (map.IsMapModeActive) map.HandleWheel(delta, x, y);
+            if (map.IsMapModeActive && game.IsGameInFront()) map.HandleWheel(delta, x, y);
         });
         keys.KeyPressed += key => Dispatcher.InvokeAsync(() => map.OnHotkey(key));
         // At the ALT+RMB point's own priority, so a quick release cannot end the path before that point joins it.
         keys.AltReleased += () => Dispatcher.InvokeAsync(map.EndMeasurementPath, System.Windows.Threading.DispatcherPriority.Input);
         PrecisionLoupeWindow.Attach(map);
-        _ = SecretRoomCatalog.LoadAsync(api);
+        var catalog = SecretRoomCatalog.LoadAsync(api);
         var equalizer = new EqualizerViewModel(settings, new EqualizerApoService());
 
         var pages = new Dictionary<string, object>
@@ -116,6 +118,8 @@ public partial class App : Application
                 review.Start();
                 _ = support.InitializeAsync();
             }
+            // Started offline or in maintenance, the secret-room catalog is still empty when the session comes back.
+            if (_license.IsActive && catalog.IsCompleted && SecretRoomCatalog.Maps.Count == 0) catalog = SecretRoomCatalog.LoadAsync(api);
             reviewStarted = _license.IsActive;
         });
         Exit += (_, _) => support.Dispose();

@@ -4,7 +4,7 @@ using PubgRecoilController.Models;
 
 namespace PubgRecoilController.Services;
 
-/// <summary>The maps with their secret rooms, loaded once at start from the API (no licence session needed).</summary>
+/// <summary>The maps with their secret rooms, loaded at start from the API (no licence session needed), and again when a session comes back while it is empty.</summary>
 public static class SecretRoomCatalog
 {
     public static IReadOnlyList<SecretRoomMap> Maps { get; private set; } = [];

@@ -59,11 +59,15 @@ public sealed partial class EqualizerViewModel : ObservableObject
     public bool HasPeakWarning => PeakDb > 0;
     public string PeakWarning => T("Equalizer.PeakWarning", $"+{PeakDb:0.0}");
 
-    /// <summary>Re-reads Equalizer APO, which may have been installed or set up meanwhile.</summary>
+    /// <summary>
+    /// Re-reads Equalizer APO, which may have been installed or set up meanwhile, and writes the
+    /// current preset when it is ready, so "ready" never stands for a config holding nothing of ours.
+    /// </summary>
     public void RefreshStatus()
     {
         Status = _apo.ReadStatus(_settings.Current.EqualizerDevice);
         ShowDevices();
+        Update(apply: true);
     }
 
     public void RefreshLocalization()
@@ -102,7 +106,9 @@ public sealed partial class EqualizerViewModel : ObservableObject
         var saved = _settings.Current.EqualizerCustomPresets;
         if (saved.Count >= EqualizerMath.MaxCustomPresets) { Message = T("Equalizer.CustomLimit", EqualizerMath.MaxCustomPresets); return; }
         EqualizerMath.WriteLayout(_layout, out var gains, out var frequencies, out var qualities, out var types);
-        var name = string.IsNullOrWhiteSpace(CustomName) ? T("Equalizer.CustomDefaultName", saved.Count + 1) : CustomName.Trim();
+        // The first number no preset's name holds, so a deletion never leads to a repeated name.
+        var number = Enumerable.Range(1, saved.Count + 1).First(n => saved.All(preset => preset.Name != T("Equalizer.CustomDefaultName", n)));
+        var name = string.IsNullOrWhiteSpace(CustomName) ? T("Equalizer.CustomDefaultName", number) : CustomName.Trim();
         var preset = new EqualizerCustomPreset("custom-" + Guid.NewGuid().ToString("N"), name, Preamp, gains, frequencies, qualities, types);
         saved.Add(preset);
         var option = Option(preset);

@@ -57,6 +57,30 @@ public class EqualizerTests
     }
 
     [Fact]
+    public void UnnamedCustomPresetTakesTheFirstFreeNumber()
+    {
+        var (model, settings, _) = Create();
+        model.SaveCustomPresetCommand.Execute(null);
+        model.SaveCustomPresetCommand.Execute(null);
+        model.DeleteCustomPresetCommand.Execute(model.Presets.First(preset => preset.IsCustom));
+        model.SaveCustomPresetCommand.Execute(null);
+        static string Default(int number) => LocalizationService.Instance.Text("Equalizer.CustomDefaultName", number);
+        Assert.Equal([Default(2), Default(1)], settings.Current.EqualizerCustomPresets.Select(preset => preset.Name));
+    }
+
+    [Fact]
+    public void PresetIsWrittenWhenApoIsSetUpAfterTheStart()
+    {
+        var config = Directory.CreateTempSubdirectory("pubgrc-apo").FullName;
+        var apo = new EqualizerApoService { ReadInstall = () => (null, null, []) };
+        var model = new EqualizerViewModel(new ClientSettingsService(Directory.CreateTempSubdirectory("pubgrc-test").FullName), apo);
+        model.SelectedPreset = model.Presets.Single(preset => preset.Id == "footsteps");
+        apo.ReadInstall = () => (config, config, [("{dev-1}", "Speakers")]);
+        model.RefreshStatus();
+        Assert.Contains("Preamp: -6.5 dB", File.ReadAllLines(Path.Combine(config, EqualizerApoService.FileName)));
+    }
+
+    [Fact]
     public async Task HotkeySlotChoiceIsSavedAndRestoredWithoutSavingAgain()
     {
         var folder = Directory.CreateTempSubdirectory("pubgrc-test").FullName;
