@@ -106,9 +106,10 @@ public sealed partial class EqualizerViewModel : ObservableObject
         var saved = _settings.Current.EqualizerCustomPresets;
         if (saved.Count >= EqualizerMath.MaxCustomPresets) { Message = T("Equalizer.CustomLimit", EqualizerMath.MaxCustomPresets); return; }
         EqualizerMath.WriteLayout(_layout, out var gains, out var frequencies, out var qualities, out var types);
-        // The first number no preset's name holds, so a deletion never leads to a repeated name.
-        var number = Enumerable.Range(1, saved.Count + 1).First(n => saved.All(preset => preset.Name != T("Equalizer.CustomDefaultName", n)));
-        var name = string.IsNullOrWhiteSpace(CustomName) ? T("Equalizer.CustomDefaultName", number) : CustomName.Trim();
+        // The first default name no preset holds, so a deletion never leads to a repeated name.
+        var name = string.IsNullOrWhiteSpace(CustomName)
+            ? Enumerable.Range(1, saved.Count + 1).Select(number => T("Equalizer.CustomDefaultName", number)).First(free => saved.All(preset => preset.Name != free))
+            : CustomName.Trim();
         var preset = new EqualizerCustomPreset("custom-" + Guid.NewGuid().ToString("N"), name, Preamp, gains, frequencies, qualities, types);
         saved.Add(preset);
         var option = Option(preset);
