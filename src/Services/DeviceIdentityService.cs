@@ -12,6 +12,8 @@ public sealed class DeviceIdentityService(SecureStorage storage)
     private const string StorageKey = "device-identity";
     private const string KeyPrefix = "PubgRecoilController.Device.v1.";
     private readonly Lock _keyGate = new();
+    // One first-launch ID at a time: concurrent signed requests must not each make and save their own.
+    private readonly SemaphoreSlim _idGate = new(1, 1);
     private string? _deviceId;
     private DeviceKeyInfo? _deviceKey;
 
@@ -20,16 +22,25 @@ public sealed class DeviceIdentityService(SecureStorage storage)
     public async Task<string> GetAsync(CancellationToken cancellationToken = default)
     {
         if (_deviceId is not null) return _deviceId;
-        var installationId = await _storage.LoadAsync<string>(StorageKey, cancellationToken);
-        if (string.IsNullOrWhiteSpace(installationId))
+        await _idGate.WaitAsync(cancellationToken);
+        try
         {
-            installationId = Guid.NewGuid().ToString("N");
-            await _storage.SaveAsync(StorageKey, installationId, cancellationToken);
-        }
+            if (_deviceId is not null) return _deviceId;
+            var installationId = await _storage.LoadAsync<string>(StorageKey, cancellationToken);
+            if (string.IsNullOrWhiteSpace(installationId))
+            {
+                installationId = Guid.NewGuid().ToString("N");
+                await _storage.SaveAsync(StorageKey, installationId, cancellationToken);
+            }
 
-        var material = SHA256.HashData(Encoding.UTF8.GetBytes($"pubgrc-device-v3:{installationId}"));
-        _deviceId = Convert.ToHexString(material).ToLowerInvariant();
-        return _deviceId;
+            var material = SHA256.HashData(Encoding.UTF8.GetBytes($"pubgrc-device-v3:{installationId}"));
+            _deviceId = Convert.ToHexString(material).ToLowerInvariant();
+            return _deviceId;
+        }
+        finally
+        {
+            _idGate.Release();
+        }
     }
 
     public async Task<string> KeyNameAsync(CancellationToken cancellationToken = default)

@@ -42,6 +42,20 @@ public class SharedServicesTests
     }
 
     [Fact]
+    public async Task DeviceIdIsMadeOnceWhenAskedForTwiceAtFirstLaunch()
+    {
+        var storage = new SecureStorage(Directory.CreateTempSubdirectory("pubgrc-identity").FullName) { Unprotect = data => data };
+        var identity = new DeviceIdentityService(storage);
+        var asked = false;
+        Task<string>? second = null;
+        // The second request arrives while the first is saving the new installation ID.
+        storage.Protect = data => { if (!asked) { asked = true; second = identity.GetAsync(); } return data; };
+        var first = await identity.GetAsync();
+        Assert.Equal(first, await second!);
+        Assert.Equal(first, await new DeviceIdentityService(storage).GetAsync());
+    }
+
+    [Fact]
     public void JournalWritesOnlyWhenEnabled()
     {
         var path = Path.Combine(Directory.CreateTempSubdirectory("pubgrc-log").FullName, "logs", "adaptive.log");
