@@ -74,8 +74,11 @@ public partial class SupportViewModel : ObservableObject, IDisposable
         }
 
         await RefreshTicketsAsync();
+        // Disposed while the first load was awaited: no loop may start after Dispose.
+        if (_disposed) return;
         // Cancels any earlier loop so that calling this again never leaves two polls running.
         _pollCancellation?.Cancel();
+        _pollCancellation?.Dispose();
         _pollCancellation = new();
         // Not awaited. PollAsync absorbs its own cancellation, and RefreshTicketsAsync catches the
         // API, HTTP and timeout errors.
@@ -143,6 +146,8 @@ public partial class SupportViewModel : ObservableObject, IDisposable
         }
 
         IsBusy = true;
+        // The API does not return the new ticket; it is the one missing from the list held now.
+        var known = Tickets.Select(ticket => ticket.Id).ToHashSet();
         try
         {
             // Message may be blank when images are attached.
@@ -155,6 +160,7 @@ public partial class SupportViewModel : ObservableObject, IDisposable
             IsCreatingTicket = false;
             IsChatOpen = true;
             await RefreshTicketsAsync();
+            SelectedTicket = Tickets.FirstOrDefault(ticket => !known.Contains(ticket.Id)) ?? SelectedTicket;
         }
         catch (Exception ex) when (ex is ApiException or HttpRequestException or TaskCanceledException)
         {

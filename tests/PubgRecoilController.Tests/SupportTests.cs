@@ -99,6 +99,31 @@ public class SupportTests : IDisposable
     }
 
     [Fact]
+    public async Task NewTicketOpensInTheChatOverAnEarlierSelection()
+    {
+        var support = Support(await TestLicense.ActiveAsync(_api));
+        var tickets = new List<SupportTicketDto> { Ticket(1), Ticket(2) };
+        _api.On[nameof(IApiClient.GetSupportTicketsAsync)] = _ => tickets.ToList();
+        _api.On[nameof(IApiClient.CreateSupportTicketWithImagesAsync)] = _ => { tickets.Add(Ticket(3)); return null; };
+        await support.RefreshCommand.ExecuteAsync(null);
+        support.SelectTicketCommand.Execute(support.Tickets[1]);
+        support.BeginTicketCommand.Execute(null);
+        (support.Subject, support.Message) = ("Lag", "It stutters");
+        await support.CreateTicketCommand.ExecuteAsync(null);
+        Assert.Equal((3L, true), (support.SelectedTicket!.Id, support.IsChatOpen));
+    }
+
+    [Fact]
+    public async Task DisposeDuringTheFirstLoadStartsNoPoll()
+    {
+        var support = Support(await TestLicense.ActiveAsync(_api));
+        _api.On[nameof(IApiClient.GetSupportTicketsAsync)] = _ => { support.Dispose(); return new List<SupportTicketDto>(); };
+        await support.InitializeAsync();
+        var poll = typeof(SupportViewModel).GetField("_pollCancellation", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!;
+        Assert.Null(poll.GetValue(support));
+    }
+
+    [Fact]
     public void AttachLimitsLeaveDraftsUnchanged()
     {
         var support = Support();
