@@ -35,12 +35,13 @@ public sealed class CardColumns : Panel
 
     protected override Size MeasureOverride(Size available)
     {
-        // An infinite width becomes 0. ColumnWidth then gives 0, and children are measured
-        // unconstrained.
+        // An infinite width becomes 0. ColumnWidth then gives 0, children are measured
+        // unconstrained, and the panel asks for the widest card (at least MinColumnWidth) in every
+        // column, so arrange gets a width that fits the same columns.
         var width = double.IsInfinity(available.Width) ? 0 : available.Width;
         _columns = Fit(width);
         var cellWidth = ColumnWidth(width);
-        double height = 0;
+        double height = 0, widest = 0;
         for (var start = 0; start < InternalChildren.Count; start += _columns)
         {
             double rowHeight = 0;
@@ -48,11 +49,12 @@ public sealed class CardColumns : Panel
             {
                 InternalChildren[i].Measure(new Size(cellWidth > 0 ? cellWidth : double.PositiveInfinity, double.PositiveInfinity));
                 rowHeight = Math.Max(rowHeight, InternalChildren[i].DesiredSize.Height);
+                widest = Math.Max(widest, InternalChildren[i].DesiredSize.Width);
             }
             // Spacing goes between rows only, not above the first row.
             height += (start > 0 ? Spacing : 0) + rowHeight;
         }
-        return new Size(width, height);
+        return new Size(double.IsInfinity(available.Width) ? Math.Max(widest, MinColumnWidth) * _columns + Spacing * (_columns - 1) : width, height);
     }
 
     protected override Size ArrangeOverride(Size final)
