@@ -1,14 +1,5 @@
-using System.Collections.Concurrent;
 using System.Net;
-using System.Net.Http;
-using System.Net.Http.Headers;
-using System.Net.Http.Json;
-using System.Security.Cryptography.X509Certificates;
-using System.Text.Json;
-using System.Text.Json.Serialization;
-
 using PubgRecoilController.Models;
-using PubgRecoilController.ViewModels;
 
 namespace PubgRecoilController.Services;
 

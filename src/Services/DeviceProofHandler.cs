@@ -1,6 +1,5 @@
 using System.Net;
 using System.Net.Http;
-using PubgRecoilController.Models;
 
 namespace PubgRecoilController.Services;
 

@@ -1,5 +1,4 @@
 using PubgRecoilController.Input;
-using PubgRecoilController.Models;
 
 namespace PubgRecoilController.Services;
 

@@ -1,8 +1,3 @@
-using CommunityToolkit.Mvvm.Input;
-using Microsoft.Win32;
-using PubgRecoilController.Models;
-using PubgRecoilController.Services;
-
 namespace PubgRecoilController.ViewModels;
 
 /// <summary>
