@@ -3,7 +3,7 @@ using CommunityToolkit.Mvvm.ComponentModel;
 namespace PubgRecoilController.ViewModels;
 
 /// <summary>
-/// Ein Pegelmesser-Bar: <see cref="BarHeight"/> folgt dem aktuellen Pegel.
+/// One level-meter bar: <see cref="BarHeight"/> follows the current level.
 /// </summary>
 public sealed partial class ChannelMeter(string name) : ObservableObject
 {

@@ -271,7 +271,7 @@ public sealed partial class EqualizerBandViewModel : ObservableObject
     public int Index { get; }
     public double Frequency { get; }
     public string Label { get; }
-    /// <summary>필터 종류(Hz/LS/HS).</summary>
+    /// <summary>The filter type (Hz/LS/HS).</summary>
     public string Unit { get; }
     /// <summary>
     /// Negative values use the Unicode minus sign: -3 gives "−3.0" and 2.5 gives "+2.5". A tiny
@@ -289,7 +289,7 @@ public sealed partial class EqualizerBandViewModel : ObservableObject
 
     partial void OnGainChanged(double value)
     {
-        // 범위를 벗어난 값은 잘라서 다시 설정한다.
+        // An out-of-range value is clamped and set again.
         var clamped = EqualizerMath.ClampBand(value);
         // Reassigning re-enters this handler with the clamped value, and that nested call raises
         // GainText and the callback; returning stops them firing twice. The tolerance keeps

@@ -1,7 +1,7 @@
 namespace PubgRecoilController.ViewModels;
 
 /// <summary>
-/// Auswahloption mit Id und Anzeigename.
+/// A selectable option with an id and a display name.
 /// </summary>
 public sealed record OutputOption(string Id, string Name)
 {

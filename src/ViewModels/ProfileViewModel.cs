@@ -34,7 +34,7 @@ public partial class ProfileViewModel : ObservableObject
     public bool IsAwards => Section == AwardsSection;
     public bool IsConnections => Section == Connections;
 
-    /// <summary>Показать список подключений или скрыть его.</summary>
+    /// <summary>Shows or hides the list of connections.</summary>
     public bool ShowConnections
     {
         get => IsConnections;
