@@ -5,7 +5,7 @@ namespace PubgRecoilController.Services;
 
 public sealed class DeviceProofHandler(DeviceIdentityService identity) : DelegatingHandler
 {
-    private DeviceIdentityService _identity = identity;
+    private readonly DeviceIdentityService _identity = identity;
     private const string ClockSkewCode = "device_clock_skew";
     private static readonly string[] ProofHeaders =
     [

@@ -5,11 +5,11 @@ namespace PubgRecoilController.Services;
 
 internal sealed class DiagnosticImageStore
 {
-    private string _captureRoot;
-    private Func<long?>? _availableBytes;
-    private long _maximumBytes;
-    private long _maximumRunBytes;
-    private int _retainedRuns;
+    private readonly string _captureRoot;
+    private readonly Func<long?>? _availableBytes;
+    private readonly long _maximumBytes;
+    private readonly long _maximumRunBytes;
+    private readonly int _retainedRuns;
     internal const int MaximumImageBytes = 8 * 1024 * 1024;
     internal const long MinimumFreeBytes = 512L * 1024 * 1024;
 

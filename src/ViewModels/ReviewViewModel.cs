@@ -354,8 +354,8 @@ public partial class ReviewViewModel : ObservableObject
             // A wallet reward replaces the licence wording, as it does in the offer.
             if (_state.Review?.RewardMinor is > 0)
                 DoneText = en
-                    ? $"Review published. {WalletPresentation.Balance((long)_state.Review.RewardMinor.Value)} credited to your wallet."
-                    : $"Отзыв опубликован. На кошелёк зачислено {WalletPresentation.Balance((long)_state.Review.RewardMinor.Value)}.";
+                    ? $"Review published. {WalletPresentation.Balance(_state.Review.RewardMinor.Value)} credited to your wallet."
+                    : $"Отзыв опубликован. На кошелёк зачислено {WalletPresentation.Balance(_state.Review.RewardMinor.Value)}.";
             Body = string.Empty;
             Stage = "done";
             // Not awaited, so the done stage shows without waiting for the session refresh.

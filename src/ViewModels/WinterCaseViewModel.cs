@@ -10,14 +10,14 @@ using PubgRecoilController.Utils;
 
 namespace PubgRecoilController.ViewModels;
 
+/// <summary>
+/// Drives the single free entry: verify, spin, then claim with a review. Every derived flag
+/// below reads _data or IsRolling, so _data must only change through Apply, which re-raises
+/// them.
+/// </summary>
 public sealed partial class WinterCaseViewModel : ObservableObject, IDisposable
 {
-    /// <summary>
-    /// Drives the single free entry: verify, spin, then claim with a review. Every derived flag
-    /// below reads _data or IsRolling, so _data must only change through Apply, which re-raises
-    /// them.
-    /// </summary>
-    private IApiClient api;
+    private readonly IApiClient api;
     /// <summary>
     /// Cancelled by Dispose so pending API calls stop. Every command checks _disposed before
     /// reading its token, because the token would throw once the source is disposed.
@@ -131,11 +131,10 @@ public sealed partial class WinterCaseViewModel : ObservableObject, IDisposable
             _pairing = await api.PairWinterCaseAsync(_stop.Token);
             if (_disposed) return;
             OnPropertyChanged(nameof(PairingCode));
-            if (!TryTelegramLink(_pairing.VerifyUrl, out var uri)) throw new ApiException("Unsafe verification link", null);
+            if (!TryTelegramLink(_pairing.VerifyUrl, out var uri)) throw new ApiException("Unsafe verification link");
             // UseShellExecute is needed for Process.Start to open a URL through the default
             // handler on .NET.
-            var psi = new ProcessStartInfo(uri.AbsoluteUri) { UseShellExecute = true };
-            Process.Start(psi);
+            Process.Start(new ProcessStartInfo(uri.AbsoluteUri) { UseShellExecute = true });
             Status = T("Confirm the matching code in Telegram, then refresh your status.", "Подтвердите совпадение кода в Telegram и нажмите «Проверить состояние».");
         }
         catch (Exception ex) when (ex is ApiException or HttpRequestException or OperationCanceledException or System.ComponentModel.Win32Exception or InvalidOperationException)
