@@ -318,7 +318,7 @@ public partial class MapViewModel : ObservableObject
         {
             _workflow = "measure";
             _captureTarget = 'A';
-            CaptureStatus = T($"Zoom {ZoomLevel} calibrated · hold ALT and RMB on points (up to {5}) to measure the distance.", $"Зум {ZoomLevel} откалиброван · держите ALT и ПКМ по точкам (до {5}) — расстояние.");
+            CaptureStatus = T($"Zoom {ZoomLevel} calibrated · hold ALT and RMB on points (up to {MapPathMeasurement.MaxPoints}) to measure the distance.", $"Зум {ZoomLevel} откалиброван · держите ALT и ПКМ по точкам (до {MapPathMeasurement.MaxPoints}) — расстояние.");
             return;
         }
         _workflow = "manual";
@@ -804,7 +804,7 @@ public partial class MapViewModel : ObservableObject
     {
         // The distance comes from the path itself: successive points are joined,
         // so the total is the route through all of them.
-        var scale = _path.Count == 0 || _path.Count == 5
+        var scale = _path.Count == 0 || _path.Count == MapPathMeasurement.MaxPoints
             ? PixelsPerKm(ZoomLevel)
             : _pathScale;
         if (scale is not { } pixelsPerKm)
@@ -829,7 +829,7 @@ public partial class MapViewModel : ObservableObject
             PointAX = point.X;
             PointAY = point.Y;
             PointBX = PointBY = 0;
-            CaptureStatus = T($"Point A: {point.X}, {point.Y}. Keep ALT held · RMB on the next point (up to {5}).", $"Точка A: {point.X}, {point.Y}. Держите ALT · ПКМ по следующей точке (до {5}).");
+            CaptureStatus = T($"Point A: {point.X}, {point.Y}. Keep ALT held · RMB on the next point (up to {MapPathMeasurement.MaxPoints}).", $"Точка A: {point.X}, {point.Y}. Держите ALT · ПКМ по следующей точке (до {MapPathMeasurement.MaxPoints}).");
             Notify(T($"Point A · zoom {ZoomLevel}", $"Точка A · зум {ZoomLevel}"), T("Hold ALT · RMB on the next point", "Держите ALT · ПКМ по следующей точке"));
             return;
         }
@@ -841,7 +841,7 @@ public partial class MapViewModel : ObservableObject
             return;
         }
         var path = MapDistanceToastService.PathText(_path.Count);
-        CaptureStatus = _path.Count < 5
+        CaptureStatus = _path.Count < MapPathMeasurement.MaxPoints
             ? T($"{path}: {Result}. Keep ALT held for point {MapPathMeasurement.Letter(_path.Count)} or release it.", $"{path}: {Result}. Держите ALT для точки {MapPathMeasurement.Letter(_path.Count)} или отпустите.")
             : $"{path}: {Result}. " + T("The next ALT + RMB starts a new path.", "Следующий ALT + ПКМ начнёт новый путь.");
         Status = T("Distance calculated from the zoom calibration.", "Расстояние рассчитано по калибровке зума.");
@@ -1121,7 +1121,7 @@ public partial class MapViewModel : ObservableObject
         // Measured first so the picker can be placed beside the map.
         _mapPicker.UpdateLayout();
         // An empty rect is passed while the tracker has no viewport yet.
-        _mapPicker.PlaceBeside(_tracker.IsReady ? _tracker.Viewport : System.Windows.Rect.Empty, PhysicalScreen().Item1);
+        _mapPicker.PlaceBeside(_tracker.IsReady ? _tracker.Viewport : System.Windows.Rect.Empty, PhysicalScreen().Width);
     }
 
     private void RedrawRooms()
