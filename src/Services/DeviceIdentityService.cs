@@ -8,7 +8,7 @@ namespace PubgRecoilController.Services;
 
 public sealed class DeviceIdentityService(SecureStorage storage)
 {
-    private readonly SecureStorage _storage = storage;
+    private SecureStorage _storage = storage;
     private const string StorageKey = "device-identity";
     private const string KeyPrefix = "PubgRecoilController.Device.v1.";
     private readonly Lock _keyGate = new();

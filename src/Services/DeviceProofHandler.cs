@@ -1,11 +1,12 @@
 using System.Net;
 using System.Net.Http;
+using PubgRecoilController.Models;
 
 namespace PubgRecoilController.Services;
 
 public sealed class DeviceProofHandler(DeviceIdentityService identity) : DelegatingHandler
 {
-    private readonly DeviceIdentityService _identity = identity;
+    private DeviceIdentityService _identity = identity;
     private const string ClockSkewCode = "device_clock_skew";
     private static readonly string[] ProofHeaders =
     [
